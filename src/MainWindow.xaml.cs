@@ -771,9 +771,7 @@ namespace DordeNex
                 if (threNum.ToString().Equals(threSn))
                 {
                     threNumText = threNum.ToString();
-                    // The name is looked up by threNum - 1, not by i, so it is right only while
-                    // slot n holds SN n + 1.
-                    threName = threshold[threNum - 1, 11];
+                    threName = threshold[i, 11];
                     var w1Res = GetTestRes(dW1Value, w1Limit);
                     var w2Res = GetTestRes(dW2Value, w2Limit);
                     var w3Res = GetTestRes(dW3Value, w3Limit);
@@ -1305,6 +1303,7 @@ namespace DordeNex
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
+            LangChange.SelectedIndex = 0;
         }
 
         private void CommandBinding_OnExecuted(object sender, ExecutedRoutedEventArgs e)
