@@ -383,20 +383,22 @@ namespace DordeNex
                 // The registry lists the present serial ports. Only their count is compared, so
                 // the list is rebuilt when a port appears or goes, and the last port listed
                 // becomes the selection.
-                var regCom = Registry.LocalMachine.OpenSubKey(@"Hardware\DeviceMap\SerialComm");
-                if (regCom == null)
-                    return;
-                var value = regCom.GetValueNames();
-                if (portCount == value.Length)
-                    return;
-
-                CboPortName.Items.Clear();
-                foreach (var t in value)
+                using (var regCom = Registry.LocalMachine.OpenSubKey(@"Hardware\DeviceMap\SerialComm"))
                 {
-                    var comName = (string)regCom.GetValue(t);
-                    CboPortName.Items.Add(comName);
-                    portCount = value.Length;
-                    CboPortName.Text = (string)regCom.GetValue(t);
+                    if (regCom == null)
+                        return;
+                    var value = regCom.GetValueNames();
+                    if (portCount == value.Length)
+                        return;
+
+                    CboPortName.Items.Clear();
+                    foreach (var t in value)
+                    {
+                        var comName = (string)regCom.GetValue(t);
+                        CboPortName.Items.Add(comName);
+                        portCount = value.Length;
+                        CboPortName.Text = (string)regCom.GetValue(t);
+                    }
                 }
             }
             catch (Exception ex)
@@ -634,7 +636,7 @@ namespace DordeNex
 
         /// <summary>
         /// The reply layout is the SN as int16 at bytes 0–1, a 10-byte name at byte 2, and nine
-        /// floats from byte 12. The reply is stored in the slot of the current request,
+        /// floats from byte 12. A reply whose SN is the current request's slot is stored in
         /// threDataIndex - 1, and only then does the index move on.
         /// </summary>
         private void cmd_readthr(byte[] arg, byte addr)
@@ -642,6 +644,10 @@ namespace DordeNex
             if (arg == null)
                 return;
             var pass = BitConverter.ToInt16(arg, 0); //int类型每一位齐平
+            // A resent request can bring a second reply for a slot already stored; only the
+            // reply whose SN is the requested slot is taken.
+            if (pass != threDataIndex)
+                return;
             for (var i = 0; i < 9; i++)
             {
                 var v = BitConverter.ToSingle(arg, 12 + i * 4);
@@ -667,7 +673,7 @@ namespace DordeNex
             {
                 var result = MessageBox.Show(msg, Caption, MessageBoxButton.OKCancel, MessageBoxImage.Question);
                 if (result == MessageBoxResult.Cancel)
-                    return;
+                    dgThreshold.CancelEdit();
             }));
 
         }
@@ -766,8 +772,8 @@ namespace DordeNex
                     w3Limit[j] = Convert.ToDouble(threshold[i, j + 6], CultureInfo.InvariantCulture);
                 }
                 // Slots are matched by comparing the record's threshold number as a string with
-                // column 10. The formatting below expects at least one slot to match, so that
-                // waveResults holds three entries.
+                // column 10. When no slot matches, waveResults stays empty and the values are
+                // shown ungraded.
                 if (threNum.ToString().Equals(threSn))
                 {
                     threNumText = threNum.ToString();
@@ -778,20 +784,20 @@ namespace DordeNex
                     waveResults.Add(w1Res);
                     waveResults.Add(w2Res);
                     waveResults.Add(w3Res);
-                    // The overall level is Pass only when all three wavelengths pass, and Warn
-                    // only when all three warn. Any mix counts as Fail, so Pass, Warn, Pass gives
-                    // Fail.
+                    // The overall level is the worst of the three: Pass only when all three
+                    // pass, Fail when any fails, else Warn, so Pass, Warn, Pass gives Warn.
                     if (w1Res == resPass && w2Res == resPass && w3Res == resPass)
                         dataLevel = resPass;
-                    else if (w1Res == resWarn && w2Res == resWarn && w3Res == resWarn)
+                    else if (w1Res != resFail && w2Res != resFail && w3Res != resFail)
                         dataLevel = resWarn;
                     else
                         dataLevel = resFail;
                 }
             }
-            var w1Text = string.Format("{0} ({1})", dW1Value, waveResults[0]);
-            var w2Text = string.Format("{0} ({1})", dW2Value, waveResults[1]);
-            var w3Text = string.Format("{0} ({1})", dW3Value, waveResults[2]);
+            var graded = waveResults.Count > 0;
+            var w1Text = graded ? string.Format("{0} ({1})", dW1Value, waveResults[0]) : dW1Value.ToString();
+            var w2Text = graded ? string.Format("{0} ({1})", dW2Value, waveResults[1]) : dW2Value.ToString();
+            var w3Text = graded ? string.Format("{0} ({1})", dW3Value, waveResults[2]) : dW3Value.ToString();
             var rowValues = new List<object>
             {
                 testDataIndex,
@@ -939,10 +945,8 @@ namespace DordeNex
             var serialNum = selected.Row.ItemArray[0];
             dtTestData.Rows.Remove(selected.Row);
             var buffer = new byte[100];
-            // The displayed number goes out as one byte, and Convert.ToByte throws
-            // OverflowException above 255.
-            buffer[0] = Convert.ToByte(serialNum);
-            buffer[1] = 0;
+            // The displayed number goes out as a little-endian uint16, like the upload's index.
+            BitConverter.GetBytes(Convert.ToUInt16(serialNum)).CopyTo(buffer, 0);
             portDecode.send_cmd(CMDS.CMD_PUSH_DEL, buffer, 2);
         }
 
@@ -1090,16 +1094,17 @@ namespace DordeNex
                 {
                     try
                     {
-                        // Grid columns 2 to 10 hold the nine limits, parsed in the current
-                        // culture. A limit that fails to parse is reported and left as 0, and the
-                        // other limits and the send still go ahead.
-                        limits[i] = Convert.ToSingle(dtThreData.Rows[selectRow][i + 2]);
+                        // Grid columns 2 to 10 hold the nine limits, parsed in the invariant
+                        // culture that cmd_readthr writes them in. A limit that fails to parse is
+                        // reported and nothing is sent.
+                        limits[i] = Convert.ToSingle(dtThreData.Rows[selectRow][i + 2], CultureInfo.InvariantCulture);
                         bytes = BitConverter.GetBytes(limits[i]);
                         Array.Copy(bytes, 0, txBuff, 12 + i * 4, 4);
                     }
                     catch (FormatException ex)
                     {
                         MessageBox.Show(ex.Message, Caption, MessageBoxButton.OK, MessageBoxImage.Hand);
+                        return;
                     }
                 }
                 isSendSetThr = true;

@@ -252,19 +252,20 @@ namespace DordeNex.Stubs
 
         private static void cmd_del(byte[] arg, byte addr)
         {
-            if (arg[0] == 0xff && arg[1] == 0xff)
+            var number = BitConverter.ToUInt16(arg, 0);
+            if (number == 0xffff)
             {
                 records.Clear();
                 Log("all records deleted");
             }
-            else if (arg[0] >= 1 && arg[0] <= records.Count)
+            else if (number >= 1 && number <= records.Count)
             {
-                records.RemoveAt(arg[0] - 1);
-                Log("record {0} deleted, {1} left", arg[0], records.Count);
+                records.RemoveAt(number - 1);
+                Log("record {0} deleted, {1} left", number, records.Count);
             }
             else
             {
-                Log("delete record {0}: no such record", arg[0]);
+                Log("delete record {0}: no such record", number);
             }
             Answer(CMDS.CMD_PUSH_DEL, null);
         }
