@@ -700,18 +700,19 @@ namespace DordeNex
 
         /// <summary>
         /// Grades one reading against limits held as [pass, alarm, invalid] in descending order.
-        /// Pass means limit[1] &lt;= value &lt; limit[0]; Warn means limit[2] &lt;= value &lt;
-        /// limit[1]; anything else is Fail, including values at or above limit[0]. With limits {-8,
-        /// -25, -28}: -20 gives Pass, -26 gives Warn, -30 gives Fail, and -5 also gives Fail. If
-        /// the limits are equal or ascending, both ranges are empty and every reading fails.
+        /// Pass means limit[ALARM] &lt;= value &lt; limit[PASS]; Warn means limit[INVALID] &lt;=
+        /// value &lt; limit[ALARM]; anything else is Fail, including values at or above
+        /// limit[PASS]. With limits {-8, -25, -28}: -20 gives Pass, -26 gives Warn, -30 gives Fail,
+        /// and -5 also gives Fail. If the limits are equal or ascending, both ranges are empty and
+        /// every reading fails.
         /// </summary>
         private string GetTestRes(double value, double[] limit)
         {
-            if (value < limit[0] && value >= limit[1])
+            if (value < limit[PASS] && value >= limit[ALARM])
             {
                 return resPass;
             }
-            if (value < limit[1] && value >= limit[2])
+            if (value < limit[ALARM] && value >= limit[INVALID])
             {
                 return resWarn;
             }
