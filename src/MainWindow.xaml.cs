@@ -149,7 +149,7 @@ namespace DordeNex
 
         private string msgPowerSuccessCal;
 
-        private string msgResetFortory;
+        private string msgResetFactory;
 
         private string msgSetSuccess;
 
@@ -387,17 +387,17 @@ namespace DordeNex
                 {
                     if (regCom == null)
                         return;
-                    var value = regCom.GetValueNames();
-                    if (portCount == value.Length)
+                    var valueNames = regCom.GetValueNames();
+                    if (portCount == valueNames.Length)
                         return;
 
                     CboPortName.Items.Clear();
-                    foreach (var t in value)
+                    foreach (var valueName in valueNames)
                     {
-                        var comName = (string)regCom.GetValue(t);
+                        var comName = (string)regCom.GetValue(valueName);
                         CboPortName.Items.Add(comName);
-                        portCount = value.Length;
-                        CboPortName.Text = (string)regCom.GetValue(t);
+                        portCount = valueNames.Length;
+                        CboPortName.Text = (string)regCom.GetValue(valueName);
                     }
                 }
             }
@@ -411,7 +411,7 @@ namespace DordeNex
         /// File.Exists is false for a directory, so CreateDirectory always runs. It does nothing
         /// when the directory already exists.
         /// </summary>
-        private static void FindFile(string dir)
+        private static void EnsureDirectory(string dir)
         {
             //是否已经存在
             if (!File.Exists(dir))
@@ -553,7 +553,7 @@ namespace DordeNex
 
         private void cmd_def_cal(byte[] arg, byte addr)
         {
-            Dispatcher.Invoke(new Action(() => MessageBox.Show(msgResetFortory, Caption, MessageBoxButton.OK)));
+            Dispatcher.Invoke(new Action(() => MessageBox.Show(msgResetFactory, Caption, MessageBoxButton.OK)));
         }
 
         private void cmd_del_record(byte[] arg, byte addr)
@@ -643,10 +643,10 @@ namespace DordeNex
         {
             if (arg == null)
                 return;
-            var pass = BitConverter.ToInt16(arg, 0); //int类型每一位齐平
+            var sn = BitConverter.ToInt16(arg, 0); //int类型每一位齐平
             // A resent request can bring a second reply for a slot already stored; only the
             // reply whose SN is the requested slot is taken.
-            if (pass != threDataIndex)
+            if (sn != threDataIndex)
                 return;
             for (var i = 0; i < 9; i++)
             {
@@ -655,7 +655,7 @@ namespace DordeNex
                 // same way on any locale.
                 threshold[threDataIndex - 1, i] = Convert.ToString(v, CultureInfo.InvariantCulture).Trim();
             }
-            threshold[threDataIndex - 1, 10] = Convert.ToString(pass);
+            threshold[threDataIndex - 1, 10] = Convert.ToString(sn);
             // Trim removes the space padding written by SetThreshold.
             threshold[threDataIndex - 1, 11] = Encoding.Default.GetString(arg, 2, 10).Trim();
             threDataIndex++;
@@ -665,10 +665,10 @@ namespace DordeNex
         {
             if (arg == null)
                 return;
-            var index = BitConverter.ToInt16(arg, 2);
-            if (index <= 0)
+            var count = BitConverter.ToInt16(arg, 2);
+            if (count <= 0)
                 return;
-            var msg = string.Format(msgUsingThre, index);
+            var msg = string.Format(msgUsingThre, count);
             Dispatcher.Invoke(new Action(() =>
             {
                 var result = MessageBox.Show(msg, Caption, MessageBoxButton.OKCancel, MessageBoxImage.Question);
@@ -916,7 +916,7 @@ namespace DordeNex
         /// Records the right-clicked row for SetThreshold. Handled stops the default selection, so
         /// this index, not the grid selection, decides the target.
         /// </summary>
-        private void datagrid1_LoadingRow(object sender, DataGridRowEventArgs e)
+        private void dgThreshold_LoadingRow(object sender, DataGridRowEventArgs e)
         {
             e.Row.MouseRightButtonDown += (objsender, args) =>
             {
@@ -1037,7 +1037,7 @@ namespace DordeNex
             }
             var fileName = DateTime.Now.ToString("yyyyMMddHHmmss");
             var startupPath = System.Windows.Forms.Application.StartupPath;
-            FindFile(SaveDirPath);
+            EnsureDirectory(SaveDirPath);
             var saveDialog = new System.Windows.Forms.SaveFileDialog
             {
                 InitialDirectory = startupPath + "\\Save",
@@ -1244,7 +1244,7 @@ namespace DordeNex
                     msgDestAddr = "DestAddress:";
                     msgConnectSuccess = "Connect Successful!";
                     msgCalComplete = "Calibration Complete!";
-                    msgResetFortory = "Restore factory settings successfully！";
+                    msgResetFactory = "Restore factory settings successfully！";
                     msgConfirmResetFactory = "Confirm recovery factory set?";
                     msgNoTestData = "There is no test data!";
                     msgDataUploadOver = "Test Data Upload Over!";
@@ -1267,7 +1267,7 @@ namespace DordeNex
                     msgDestAddr = "目标地址:";
                     msgConnectSuccess = "连接成功!";
                     msgCalComplete = "校准完成!";
-                    msgResetFortory = "恢复出厂设置成功!";
+                    msgResetFactory = "恢复出厂设置成功!";
                     msgConfirmResetFactory = "确认恢复出厂设置?";
                     msgNoTestData = "当前无测试数据!";
                     msgDataUploadOver = "数据上传完成!";
@@ -1290,7 +1290,7 @@ namespace DordeNex
                     msgDestAddr = "Dirección de destino";
                     msgConnectSuccess = "Conexiónexitosa!";
                     msgCalComplete = "Calibrado con !";
-                    msgResetFortory = "Restauración de la configuración de fábrica exitosa!";
+                    msgResetFactory = "Restauración de la configuración de fábrica exitosa!";
                     msgConfirmResetFactory = "Desea recuperar la configuración de fábrica?";
                     msgNoTestData = "No hay resultados de prueba!";
                     msgDataUploadOver = "Resultados cargados!";
