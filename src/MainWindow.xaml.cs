@@ -192,7 +192,7 @@ namespace DordeNex
         /// Shared with DTimer_Tick. Both run on the dispatcher, so the resend never sees a
         /// half-built frame.
         /// </summary>
-        private byte[] txBuff = new Byte[256];
+        private byte[] txBuff = new byte[256];
 
         /// <summary>
         /// 设置阈值数据
@@ -244,10 +244,8 @@ namespace DordeNex
 
         private void LoadXmlDoc()
         {
-            var tmp = "Setting/CompanyName";
-            person.CompanyName = XmlHelper.GetValue(XmlPath, tmp);
-            tmp = "Setting/EnableLogo";
-            var logoString = XmlHelper.GetValue(XmlPath, tmp);
+            person.CompanyName = XmlHelper.GetValue(XmlPath, "Setting/CompanyName");
+            var logoString = XmlHelper.GetValue(XmlPath, "Setting/EnableLogo");
             // Convert.ToBoolean accepts only "true" or "false", in any letter case. Any other text
             // throws during construction.
             if (!string.IsNullOrEmpty(logoString))
@@ -397,7 +395,7 @@ namespace DordeNex
                         var comName = (string)regCom.GetValue(valueName);
                         CboPortName.Items.Add(comName);
                         portCount = valueNames.Length;
-                        CboPortName.Text = (string)regCom.GetValue(valueName);
+                        CboPortName.Text = comName;
                     }
                 }
             }
@@ -566,16 +564,11 @@ namespace DordeNex
             var rtc = DateTime.Now;
             // The year goes out in one byte as years since 2000, which is the base cmd_updata adds
             // back.
-            var year = (byte)(rtc.Year - 2000);
-            var month = (byte)rtc.Month;
-            var day = (byte)rtc.Day;
-            var hour = (byte)rtc.Hour;
-            var minute = (byte)rtc.Minute;
-            buffer[0] = year;
-            buffer[1] = month;
-            buffer[2] = day;
-            buffer[3] = hour;
-            buffer[4] = minute;
+            buffer[0] = (byte)(rtc.Year - 2000);
+            buffer[1] = (byte)rtc.Month;
+            buffer[2] = (byte)rtc.Day;
+            buffer[3] = (byte)rtc.Hour;
+            buffer[4] = (byte)rtc.Minute;
             portDecode.send_cmd(CMDS.CMD_SET_TIME, buffer, 5);
         }
 
@@ -598,7 +591,7 @@ namespace DordeNex
             // wavelength count at byte 16, and that many int16 values from byte 18. Three
             // wavelengths occupy bytes 18 to 23.
             for (int i = 0; i < 10; i++)
-                machineType += ((char)(arg[i])).ToString();
+                machineType += (char)arg[i];
 
             short oledMajor = BitConverter.ToInt16(arg, 10);
             short oledMinor = BitConverter.ToInt16(arg, 12);
@@ -726,7 +719,6 @@ namespace DordeNex
         /// </summary>
         private void cmd_updata(byte[] arg, byte addr)
         {
-            DataRow newTestDataRow;
             // Incremented before the null check, so the closing null reply tells the two cases
             // apart. With no records it brings the index to 1. After 3 records it brings it to 4,
             // which gives the "upload over" message.
@@ -813,7 +805,7 @@ namespace DordeNex
             };
             // The row is built off the dispatcher and only added inside Invoke, because dtTestData
             // is bound to LvUpLoadData. Values follow the lvColumnName order.
-            newTestDataRow = dtTestData.NewRow();
+            var newTestDataRow = dtTestData.NewRow();
             for (var i = 0; i < rowValues.Count; i++)
             {
                 newTestDataRow[i] = rowValues[i];
@@ -923,10 +915,10 @@ namespace DordeNex
                 args.Handled = true;
                 var row = objsender as DataGridRow;
                 if (row != null)
+                {
                     selectRow = row.GetIndex();
-                var focusRow = objsender as DataGridRow;
-                if (focusRow != null)
-                    focusRow.Focus();
+                    row.Focus();
+                }
             };
         }
 
